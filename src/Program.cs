@@ -1,0 +1,123 @@
+using HtmlAgilityPack;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace ZamenCrawler
+{
+    public class Program
+    {
+        public static SqlConnection con = new SqlConnection(@"Data Source=.;Initial Catalog=WebCrawler;Integrated Security=True");
+        public static void Main(string[] args)
+        {
+            // Only SqlException is caught; on that path the reader and connection are not closed.
+            try
+            {
+                string connetionString;
+                SqlConnection cnn;
+                connetionString = @"Data Source=.;Initial Catalog=WebCrawler;Integrated Security=True";
+                cnn = new SqlConnection(connetionString);
+                cnn.Open();
+                Console.WriteLine("DataBase Connected");
+
+                Console.WriteLine("\n Data Stored in Database");
+
+                string query = "Select * from CrawlerDetails";
+                SqlCommand cmd = new SqlCommand(query, cnn);
+                SqlDataReader reader = cmd.ExecuteReader();
+
+                while (reader.Read())
+                {
+                    // Columns are read by position, so ordinal 0 is skipped and ordinals 1 to 4
+                    // must stay Name, Price, Image, Link.
+                    Console.WriteLine("Name:" + reader.GetValue(1).ToString());
+                    Console.WriteLine("\nPrice:" + reader.GetValue(2).ToString());
+                    Console.WriteLine("\nImage:" + reader.GetValue(3).ToString());
+                    Console.WriteLine("\nLink:" + reader.GetValue(4).ToString());
+
+                }
+                cnn.Close();
+            }
+            catch (SqlException sqlEr)
+            {
+                Console.WriteLine(sqlEr.Message);
+            }
+            // The returned task is not awaited, so the crawl runs while Main waits on ReadLine;
+            // pressing Enter ends the process even if the crawl is mid-way, and any exception it
+            // throws is never observed.
+            SrtartCrowlerAsync();
+            Console.ReadLine();
+
+        }
+        public static async Task SrtartCrowlerAsync()
+        {
+            string url = "https://www.olx.com.pk/property-for-rent/";
+
+            HttpClient httpClient = new HttpClient();
+            var html = await httpClient.GetStringAsync(url);
+
+            HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
+            htmlDocument.LoadHtml(html);
+
+            // The class match is exact, including the two trailing spaces; any change in the
+            // page's class string yields no rows and nothing is inserted.
+            var divs = htmlDocument.DocumentNode.Descendants("td")
+                .Where(node => node.GetAttributeValue("class", "")
+                    .Equals("offer onclick  ")).ToList();
+
+            List<Home> home = new List<Home>();
+
+
+            foreach (var div in divs)
+            {
+                    var Name = div?.Descendants("h3")?.FirstOrDefault()?.InnerText;
+                    var price = div?.Descendants("strong")?.FirstOrDefault()?.InnerText;
+                    var image = div?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value;
+                    var link = div?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value;
+                    
+                
+                // Each field is null when its element is missing from the cell; nulls become
+                // DBNull below rather than failing the insert.
+                var homes = new Home()
+                {
+                    Area = div?.Descendants("h3")?.FirstOrDefault()?.InnerText,
+                    Price = div?.Descendants("strong")?.FirstOrDefault()?.InnerText,
+                    Image = div?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value,
+                    Link = div?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value
+                };
+                home.Add(homes);
+
+                string sql = "Insert into CrawlerDetails(Name, Price, Image, Link) VALUES(@Name, @Price, @Image, @Link)";
+                
+                SqlCommand command = new SqlCommand(sql, con);
+                command.Parameters.AddWithValue("@Name", (object)homes.Area ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Price", (object)homes.Price ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Image", (object)homes.Image ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Link", (object)homes.Link ?? DBNull.Value);
+
+                // The shared static connection is opened on first use and left open for later
+                // rows.
+                if (con.State != ConnectionState.Open)
+                    con.Open();
+                
+                 // Each listing is inserted as it is read, so a failure part-way leaves the
+                 // earlier rows saved; rerunning inserts duplicates.
+                 command.ExecuteNonQuery();
+                
+            }
+
+        }
+
+    }
+    public class Home
+    {
+        public string Area { get; set; }
+        public string Price { get; set; }
+        public string Image { get; set; }
+        public string Link { get; set; }
+    }
+}
