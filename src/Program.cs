@@ -11,7 +11,8 @@ namespace ZamenCrawler
 {
     public class Program
     {
-        public static SqlConnection con = new SqlConnection(@"Data Source=.;Initial Catalog=WebCrawler;Integrated Security=True");
+        public static string connectionString = Environment.GetEnvironmentVariable("CRAWLER_DB") ?? @"Data Source=.;Initial Catalog=WebCrawler;Integrated Security=True";
+        public static SqlConnection con = new SqlConnection(connectionString);
         public static void Main(string[] args)
         {
             // Only SqlException is caught; on that path the reader and connection are not closed.
@@ -19,7 +20,7 @@ namespace ZamenCrawler
             {
                 string connetionString;
                 SqlConnection cnn;
-                connetionString = @"Data Source=.;Initial Catalog=WebCrawler;Integrated Security=True";
+                connetionString = connectionString;
                 cnn = new SqlConnection(connetionString);
                 cnn.Open();
                 Console.WriteLine("DataBase Connected");
@@ -55,7 +56,7 @@ namespace ZamenCrawler
         }
         public static async Task SrtartCrowlerAsync()
         {
-            string url = "https://www.olx.com.pk/property-for-rent/";
+            string url = Environment.GetEnvironmentVariable("CRAWLER_URL") ?? "https://www.olx.com.pk/property-for-rent/";
 
             HttpClient httpClient = new HttpClient();
             var html = await httpClient.GetStringAsync(url);
