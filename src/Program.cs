@@ -15,13 +15,11 @@ namespace ZamenCrawler
         public static SqlConnection con = new SqlConnection(connectionString);
         public static void Main(string[] args)
         {
-            // Only SqlException is caught; on that path the reader and connection are not closed.
             try
             {
                 string connetionString;
-                SqlConnection cnn;
                 connetionString = connectionString;
-                cnn = new SqlConnection(connetionString);
+                using SqlConnection cnn = new SqlConnection(connetionString);
                 cnn.Open();
                 Console.WriteLine("DataBase Connected");
 
@@ -29,7 +27,7 @@ namespace ZamenCrawler
 
                 string query = "Select * from CrawlerDetails";
                 SqlCommand cmd = new SqlCommand(query, cnn);
-                SqlDataReader reader = cmd.ExecuteReader();
+                using SqlDataReader reader = cmd.ExecuteReader();
 
                 while (reader.Read())
                 {
@@ -48,9 +46,8 @@ namespace ZamenCrawler
                 Console.WriteLine(sqlEr.Message);
             }
             // The returned task is not awaited, so the crawl runs while Main waits on ReadLine;
-            // pressing Enter ends the process even if the crawl is mid-way, and any exception it
-            // throws is never observed.
-            SrtartCrowlerAsync();
+            // pressing Enter ends the process even if the crawl is mid-way. A failure is printed.
+            SrtartCrowlerAsync().ContinueWith(crawl => Console.WriteLine(crawl.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
             Console.ReadLine();
 
         }

@@ -5,7 +5,7 @@ using ZamenCrawler;
 public class ProgramTests
 {
     // Main's unawaited crawl gets a listings URL that is not there, so it stops at the fetch and
-    // never uses Program.con while another test does.
+    // never uses Program.con while another test does; its failure is awaited in the output.
     static string RunMain()
     {
         var url = Environment.GetEnvironmentVariable("CRAWLER_URL");
@@ -13,7 +13,7 @@ public class ProgramTests
         Console.SetOut(output);
         Console.SetIn(new StringReader(""));
         Environment.SetEnvironmentVariable("CRAWLER_URL", "http://127.0.0.1:8000/missing/");
-        try { Program.Main(new string[0]); }
+        try { Program.Main(new string[0]); SpinWait.SpinUntil(() => output.ToString().Contains("success: 404"), 5000); }
         finally { Environment.SetEnvironmentVariable("CRAWLER_URL", url); }
         return output.ToString();
     }
@@ -45,6 +45,7 @@ public class ProgramTests
         }
         var output = RunMain();
         Assert.StartsWith("DataBase Connected", output);
+        Assert.Contains("success: 404", output);
         Assert.Contains($"Name:{name}\n\nPrice:Rs 10\n\nImage:/i.jpg\n\nLink:/l\n", output);
     }
 
