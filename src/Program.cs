@@ -63,29 +63,29 @@ namespace ZamenCrawler
 
             // The class match is exact, including the two trailing spaces; any change in the
             // page's class string yields no rows and nothing is inserted.
-            var divs = htmlDocument.DocumentNode.Descendants("td")
+            var cells = htmlDocument.DocumentNode.Descendants("td")
                 .Where(node => node.GetAttributeValue("class", "")
                     .Equals("offer onclick  ")).ToList();
 
             List<Home> home = new List<Home>();
 
 
-            foreach (var div in divs)
+            foreach (var cell in cells)
             {
-                    var Name = div?.Descendants("h3")?.FirstOrDefault()?.InnerText;
-                    var price = div?.Descendants("strong")?.FirstOrDefault()?.InnerText;
-                    var image = div?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value;
-                    var link = div?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value;
+                    var Name = cell?.Descendants("h3")?.FirstOrDefault()?.InnerText;
+                    var price = cell?.Descendants("strong")?.FirstOrDefault()?.InnerText;
+                    var image = cell?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value;
+                    var link = cell?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value;
                     
                 
                 // Each field is null when its element is missing from the cell; nulls become
                 // DBNull below rather than failing the insert.
                 var homes = new Home()
                 {
-                    Area = div?.Descendants("h3")?.FirstOrDefault()?.InnerText,
-                    Price = div?.Descendants("strong")?.FirstOrDefault()?.InnerText,
-                    Image = div?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value,
-                    Link = div?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value
+                    Area = cell?.Descendants("h3")?.FirstOrDefault()?.InnerText,
+                    Price = cell?.Descendants("strong")?.FirstOrDefault()?.InnerText,
+                    Image = cell?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value,
+                    Link = cell?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value
                 };
                 home.Add(homes);
 
