@@ -67,7 +67,7 @@ namespace ZamenCrawler
                 .Where(node => node.GetAttributeValue("class", "")
                     .Equals("offer onclick  ")).ToList();
 
-            List<Home> home = new List<Home>();
+            List<Home> homes = new List<Home>();
 
 
             foreach (var cell in cells)
@@ -80,22 +80,22 @@ namespace ZamenCrawler
                 
                 // Each field is null when its element is missing from the cell; nulls become
                 // DBNull below rather than failing the insert.
-                var homes = new Home()
+                var home = new Home()
                 {
                     Area = cell?.Descendants("h3")?.FirstOrDefault()?.InnerText,
                     Price = cell?.Descendants("strong")?.FirstOrDefault()?.InnerText,
                     Image = cell?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value,
                     Link = cell?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value
                 };
-                home.Add(homes);
+                homes.Add(home);
 
                 string sql = "Insert into CrawlerDetails(Name, Price, Image, Link) VALUES(@Name, @Price, @Image, @Link)";
                 
                 SqlCommand command = new SqlCommand(sql, con);
-                command.Parameters.AddWithValue("@Name", (object)homes.Area ?? DBNull.Value);
-                command.Parameters.AddWithValue("@Price", (object)homes.Price ?? DBNull.Value);
-                command.Parameters.AddWithValue("@Image", (object)homes.Image ?? DBNull.Value);
-                command.Parameters.AddWithValue("@Link", (object)homes.Link ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Name", (object)home.Area ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Price", (object)home.Price ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Image", (object)home.Image ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Link", (object)home.Link ?? DBNull.Value);
 
                 // The shared static connection is opened on first use and left open for later
                 // rows.
