@@ -82,7 +82,7 @@ namespace ZamenCrawler
                 // DBNull below rather than failing the insert.
                 var home = new Home()
                 {
-                    Area = cell?.Descendants("h3")?.FirstOrDefault()?.InnerText,
+                    Name = cell?.Descendants("h3")?.FirstOrDefault()?.InnerText,
                     Price = cell?.Descendants("strong")?.FirstOrDefault()?.InnerText,
                     Image = cell?.Descendants("img")?.FirstOrDefault()?.ChildAttributes("src")?.FirstOrDefault()?.Value,
                     Link = cell?.Descendants("a")?.FirstOrDefault()?.ChildAttributes("href")?.FirstOrDefault()?.Value
@@ -92,7 +92,7 @@ namespace ZamenCrawler
                 string sql = "Insert into CrawlerDetails(Name, Price, Image, Link) VALUES(@Name, @Price, @Image, @Link)";
                 
                 SqlCommand command = new SqlCommand(sql, con);
-                command.Parameters.AddWithValue("@Name", (object)home.Area ?? DBNull.Value);
+                command.Parameters.AddWithValue("@Name", (object)home.Name ?? DBNull.Value);
                 command.Parameters.AddWithValue("@Price", (object)home.Price ?? DBNull.Value);
                 command.Parameters.AddWithValue("@Image", (object)home.Image ?? DBNull.Value);
                 command.Parameters.AddWithValue("@Link", (object)home.Link ?? DBNull.Value);
@@ -113,7 +113,7 @@ namespace ZamenCrawler
     }
     public class Home
     {
-        public string Area { get; set; }
+        public string Name { get; set; }
         public string Price { get; set; }
         public string Image { get; set; }
         public string Link { get; set; }
